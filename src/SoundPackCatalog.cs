@@ -2,6 +2,8 @@ namespace ClackBack.Windows.Core;
 
 public sealed record CatalogScanResult(IReadOnlyList<SoundPack> Packs, IReadOnlyList<CatalogIssue> Issues);
 
+public sealed record CatalogIssue(string Directory, string Message);
+
 public static class SoundPackCatalog
 {
     public static IReadOnlyList<SoundPack> Load(string root) => Scan(root).Packs;
