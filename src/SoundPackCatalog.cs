@@ -132,7 +132,7 @@ public static class SoundPackCatalog
             // A manifest cannot reference assets outside its folder or an unsupported platform format.
             var path = Path.GetFullPath(Path.Combine(pack.Directory, file));
             if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(path) ||
-                Path.GetExtension(path) is not ".wav" and not ".mp3")
+                Path.GetExtension(path).ToLowerInvariant() is not ".wav" and not ".mp3")
             {
                 return false;
             }

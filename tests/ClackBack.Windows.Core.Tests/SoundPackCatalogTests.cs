@@ -29,7 +29,7 @@ public class SoundPackCatalogTests : IDisposable
     [Fact]
     public void Scan_reads_manifest_packs_sorted_by_name()
     {
-        Pack("one", """{"id":"b","name":"beta","groups":{"tabCaps":{"down":["d/a.wav"]}}}""", "d/a.wav");
+        Pack("one", """{"id":"b","name":"beta","groups":{"tabCaps":{"down":["d/a.WAV"]}}}""", "d/a.WAV");
         var alpha = Pack("two", """{"id":"a","name":"Alpha","groups":{"space":{"down":["a.wav"],"up":["b.mp3"]}}}""", "a.wav", "b.mp3");
 
         var result = SoundPackCatalog.Scan(root);
@@ -37,7 +37,7 @@ public class SoundPackCatalogTests : IDisposable
         Assert.Equal(["Alpha", "beta"], result.Packs.Select(pack => pack.Name));
         Assert.Equal(("a", alpha), (result.Packs[0].Id, result.Packs[0].Directory));
         Assert.Equal(["b.mp3"], result.Packs[0].Groups[SoundGroup.Space].Up);
-        Assert.Equal(["d/a.wav"], result.Packs[1].Groups[SoundGroup.TabCaps].Down);
+        Assert.Equal(["d/a.WAV"], result.Packs[1].Groups[SoundGroup.TabCaps].Down);
         Assert.Empty(result.Issues);
     }
 
