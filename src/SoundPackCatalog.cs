@@ -18,11 +18,10 @@ public static class SoundPackCatalog
         var issues = new List<CatalogIssue>();
         foreach (var directory in Directory.EnumerateDirectories(root))
         {
-            SoundPack? pack = null;
             try
             {
                 var manifest = Path.Combine(directory, "manifest.json");
-                pack = File.Exists(manifest) ? ParseManifest(directory, manifest) : MakeKbSimPack(directory);
+                var pack = File.Exists(manifest) ? ParseManifest(directory, manifest) : MakeKbSimPack(directory);
                 if (pack is not null && IsValid(pack))
                 {
                     packs.Add(pack);
